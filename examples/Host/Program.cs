@@ -16,8 +16,7 @@ class Program
         }
 
         var cxInfo = new ConnectionInfo();
-        var props = new IQProperties(cxInfo) { IsOracle = true, UseDirectMode = true, Server = args[0], Username = args[1] };
-        props.Password = args.Length > 2 ? args[2] : "";
+        var props = new IQProperties(cxInfo) { IsOracle = true, UseDirectMode = true, Server = args[0], Username = args[1], Password = args.Length > 2 ? args[2] : "" };
         props.Update();
 
         var driver = new IQDynamicDriver();
