@@ -175,15 +175,7 @@ ORDER BY m.name, p.cid", owner, collectionName);
                 }
                 var table = new DataTable(name);
                 using (var r = c.ExecuteReader())
-                {
-                    for (int i = 0; i < r.FieldCount; i++) table.Columns.Add(r.GetName(i), typeof(object));
-                    var values = new object[r.FieldCount];
-                    while (r.Read())
-                    {
-                        r.GetValues(values);
-                        table.Rows.Add(values);
-                    }
-                }
+                    table.Load(r);
                 return table;
             }
         }
