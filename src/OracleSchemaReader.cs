@@ -70,11 +70,12 @@ namespace IQDriver
             if (dbTypeName.ToUpperInvariant() == "NUMBER")
             {
                 // A NUMBER with no scale, or a positive scale, maps to decimal; a whole-number
-                // NUMBER maps to int when its precision is under 10 digits, else long. NUMBER(9,0)
-                // gives int, NUMBER(10,0) gives long, NUMBER(10,2) gives decimal.
+                // NUMBER maps to int when its precision is under 10 digits, else long, as it does
+                // when no precision is reported (INTEGER). NUMBER(9,0) gives int, NUMBER(10,0) gives
+                // long, NUMBER(10,2) gives decimal.
                 var type = !hasScale || scale > 0
                     ? typeof(decimal)
-                    : (precision - scale < 10 ? typeof(int) : typeof(long));
+                    : (precision > 0 && precision - scale < 10 ? typeof(int) : typeof(long));
                 return new DbSchema.DbTypeInfo(dbTypeName, type, precision > 0, scale > 0);
             }
 

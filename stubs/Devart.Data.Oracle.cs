@@ -138,12 +138,18 @@ ORDER BY m.name, p.cid", owner, collectionName);
 
         /// <summary>
         /// As Oracle reports a declared type: NUMBER(p,s) gives precision p and scale s, NUMBER(p)
-        /// scale 0, another type's single number is its length, and the name drops the numbers.
+        /// scale 0, INTEGER is a NUMBER with scale 0 and no precision, another type's single number
+        /// is its length, and the name drops the numbers.
         /// </summary>
         static void SetDataType(DataRow row, string declared)
         {
             var dataType = Regex.Replace(declared, @"\s*\([^)]*\)", "").Trim();
             row["DataType"] = dataType;
+            if (dataType.ToUpperInvariant() == "INTEGER")
+            {
+                row["DataType"] = "NUMBER";
+                row["Scale"] = 0;
+            }
 
             var numbers = Regex.Match(declared, @"\(\s*(\d+)\s*(?:,\s*(\d+)\s*)?\)");
             if (!numbers.Success)

@@ -71,9 +71,9 @@ CREATE VIEW EMP_NAMES AS SELECT EMPNO, ENAME FROM EMP;");
         {
             var t = Table(Read(@"CREATE TABLE T (N9 NUMBER(9) NOT NULL, N10 NUMBER(10) NOT NULL, N10_2 NUMBER(10,2) NOT NULL, N NUMBER NOT NULL,
   NULL_N9 NUMBER(9), DS 'INTERVAL DAY(2) TO SECOND(6)', YM 'INTERVAL YEAR(2) TO MONTH', TS 'TIMESTAMP(6) WITH TIME ZONE' NOT NULL,
-  NAME VARCHAR2(10), SHAPE SDO_GEOMETRY);"), "T");
+  NAME VARCHAR2(10), SHAPE SDO_GEOMETRY, I INTEGER NOT NULL);"), "T");
 
-            Assert.Equal(new[] { typeof(int), typeof(long), typeof(decimal), typeof(decimal), typeof(int?), typeof(TimeSpan?), typeof(OracleIntervalYM), typeof(DateTime), typeof(string) },
+            Assert.Equal(new[] { typeof(int), typeof(long), typeof(decimal), typeof(decimal), typeof(int?), typeof(TimeSpan?), typeof(OracleIntervalYM), typeof(DateTime), typeof(string), typeof(long) },
                          t.Columns.Select(c => c.ClrType));
             Assert.DoesNotContain(t.Columns, c => c.ColumnName == "SHAPE");
         }
