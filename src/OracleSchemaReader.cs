@@ -286,7 +286,7 @@ namespace IQDriver
 
         IEnumerable<Constraint> GetConstraints()
         {
-            var c = _cx.CreateCommand();
+            using var c = _cx.CreateCommand();
 
             // Only primary, unique and foreign constraints with a column position are read, all
             // owned by the current schema.
@@ -299,9 +299,9 @@ AND col.POSITION IS NOT NULL
 AND con.CONSTRAINT_TYPE IN ('P', 'U', 'R')";
             AddParameter(c, "owner", _schemaName);
 
-            // The reader is read lazily, so the caller has to enumerate the result while the
-            // connection is still open.
-            return c.ExecuteReader().Cast<IDataRecord>().Select(record => new Constraint
+            // The rows are read before the reader and the command are disposed.
+            using var reader = c.ExecuteReader();
+            return reader.Cast<IDataRecord>().Select(record => new Constraint
             {
                 ConstraintType = record.GetString(0),
                 Name = record.GetString(1),
@@ -310,16 +310,17 @@ AND con.CONSTRAINT_TYPE IN ('P', 'U', 'R')";
                 Table = record.GetString(4),
                 Column = record.GetString(5),
                 Position = int.Parse(record[6].ToString()),
-            });
+            }).ToArray();
         }
 
         IEnumerable<string> GetViewNames()
         {
-            var c = _cx.CreateCommand();
+            using var c = _cx.CreateCommand();
             c.CommandText = "SELECT VIEW_NAME FROM SYS.ALL_VIEWS WHERE OWNER = :owner";
             AddParameter(c, "owner", _schemaName);
 
-            return c.ExecuteReader().Cast<IDataRecord>().Select(record => record.GetString(0));
+            using var reader = c.ExecuteReader();
+            return reader.Cast<IDataRecord>().Select(record => record.GetString(0)).ToArray();
         }
 
         static void AddParameter(DbCommand command, string name, object value)
