@@ -172,7 +172,7 @@ namespace IQDriver
                    string.Equals(Username, other.Username, StringComparison.OrdinalIgnoreCase) &&
                    string.Equals(SchemaName, other.SchemaName, StringComparison.OrdinalIgnoreCase) &&
                    Equals(UseDirectMode, other.UseDirectMode) && (!UseDirectMode || string.Equals(SID, other.SID, StringComparison.OrdinalIgnoreCase)) &&
-                   (!UseDirectMode || (int?)Port == (int?)other.Port) && (!UseOciMode || string.Equals(Home, other.Home, StringComparison.OrdinalIgnoreCase)) &&
+                   (!UseDirectMode || Port == other.Port) && (!UseOciMode || string.Equals(Home, other.Home, StringComparison.OrdinalIgnoreCase)) &&
                    string.Equals(ConnectAs, other.ConnectAs, StringComparison.OrdinalIgnoreCase);
          }
          else if (IsSQLite)
@@ -182,7 +182,7 @@ namespace IQDriver
          else
          {
             return string.Equals(Server, other.Server, StringComparison.OrdinalIgnoreCase) &&
-                   (int?)Port == (int?)other.Port &&
+                   Port == other.Port &&
                    Database == other.Database &&
                    Username == other.Username;
          }
