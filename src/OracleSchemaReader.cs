@@ -107,7 +107,7 @@ namespace IQDriver
             _iqProps = new IQProperties(cxInfo);
             _schemaName = _iqProps.ActualSchemaName;
                 
-            var cx = _cx = (DbConnection)cxInfo.DatabaseInfo.GetConnection();
+            _cx = (DbConnection)cxInfo.DatabaseInfo.GetConnection();
 
             try
             {
@@ -117,7 +117,7 @@ namespace IQDriver
                 var columns = GetColumns(constraints).ToArray();
                 var associations = GetAssociations(constraints).ToArray();
 
-                var db = new OracleDatabase(cxInfo.DynamicSchemaOptions, new IQProperties(cxInfo), columns ,associations, null);
+                var db = new OracleDatabase(cxInfo.DynamicSchemaOptions, _iqProps, columns ,associations, null);
                 
                 foreach (var t in db.Tables)
                 {
@@ -170,9 +170,8 @@ namespace IQDriver
             }
             finally
             {
-                // The local copy is disposed so the connection closes even when reading the schema
-                // throws.
-                if (cx != null) cx.Dispose();
+                // The connection closes even when reading the schema throws.
+                if (_cx != null) _cx.Dispose();
             }
         }
 
