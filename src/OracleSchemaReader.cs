@@ -14,7 +14,7 @@ namespace IQDriver
         {
             public string ConstraintType;
             public string Name;
-            public string OpposingName;
+            public string ReferencedName;
             public string Schema;
             public string Table;
             public string Column;
@@ -304,7 +304,7 @@ AND con.CONSTRAINT_TYPE IN ('P', 'U', 'R')";
             {
                 ConstraintType = record.GetString(0),
                 Name = record.GetString(1),
-                OpposingName = record.IsDBNull(2) ? null : record.GetString(2),
+                ReferencedName = record.IsDBNull(2) ? null : record.GetString(2),
                 Schema = record.GetString(3),
                 Table = record.GetString(4),
                 Column = record.GetString(5),
