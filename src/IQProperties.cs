@@ -12,12 +12,10 @@ namespace IQDriver
    public class IQProperties
    {
       readonly IConnectionInfo _cxInfo;
-      readonly XElement _driverData;
 
       public IQProperties(IConnectionInfo cxInfo)
       {
          _cxInfo = cxInfo;
-         _driverData = cxInfo.DriverData;
       }
 
       // IConnectionInfo.Persist...
