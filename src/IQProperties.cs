@@ -169,7 +169,7 @@ namespace IQDriver
             return string.Equals(Server, other.Server, StringComparison.OrdinalIgnoreCase) &&
                    string.Equals(Username, other.Username, StringComparison.OrdinalIgnoreCase) &&
                    string.Equals(SchemaName, other.SchemaName, StringComparison.OrdinalIgnoreCase) &&
-                   Equals(UseDirectMode, other.UseDirectMode) && (!UseDirectMode || string.Equals(SID, other.SID, StringComparison.OrdinalIgnoreCase)) &&
+                   UseDirectMode == other.UseDirectMode && (!UseDirectMode || string.Equals(SID, other.SID, StringComparison.OrdinalIgnoreCase)) &&
                    (!UseDirectMode || Port == other.Port) && (!UseOciMode || string.Equals(Home, other.Home, StringComparison.OrdinalIgnoreCase)) &&
                    string.Equals(ConnectAs, other.ConnectAs, StringComparison.OrdinalIgnoreCase);
          }
