@@ -266,18 +266,18 @@ namespace IQDriver
             // parent key columns by referenced key name and the same position, so a multi-column
             // key pairs its columns in order. Only keys that reference the same schema are kept.
             return
-                from dr in (
+                from fk in (
                         from dr in (_cx.GetSchema("ForeignKeys", new[] { _schemaName }).Rows).Cast<DataRow>()
                         where (string)dr["ReferencedSchema"] == _schemaName
                         join childConstraint in constraints on (string)dr["Name"] equals childConstraint.Name
                         select new { dr, childConstraint }
                     )
-                join parentConstraint in constraints on new { Name = (string)dr.dr["ReferencedKey"], Position = dr.childConstraint.Position } equals new { parentConstraint.Name, parentConstraint.Position }
+                join parentConstraint in constraints on new { Name = (string)fk.dr["ReferencedKey"], Position = fk.childConstraint.Position } equals new { parentConstraint.Name, parentConstraint.Position }
                 select new DbSchema.ColumnAssociation
                 {
-                    RelationshipName = dr.childConstraint.Name,
-                    ChildTable = dr.childConstraint.Table,
-                    ChildColumn = dr.childConstraint.Column,
+                    RelationshipName = fk.childConstraint.Name,
+                    ChildTable = fk.childConstraint.Table,
+                    ChildColumn = fk.childConstraint.Column,
                     ParentTable = parentConstraint.Table,
                     ParentColumn = parentConstraint.Column,
                 };
