@@ -95,7 +95,6 @@ namespace IQDriver
             return !ByName.ContainsKey(dbTypeName) ? null : ByName[dbTypeName];
         }
 
-        IConnectionInfo _cxInfo;
         IQProperties _iqProps;
 
         DbConnection _cx;
@@ -103,7 +102,6 @@ namespace IQDriver
 
         public DbSchema.Database GetDatabase(IConnectionInfo cxInfo)
         {
-            _cxInfo = cxInfo;
             _iqProps = new IQProperties(cxInfo);
             _schemaName = _iqProps.ActualSchemaName;
                 
